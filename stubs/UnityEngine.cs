@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        public virtual string name { get; set; }
+        public string name { get; set; }
 
         // Like the engine, the copy gets the prefab's components, and each of them is woken.
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
@@ -92,7 +92,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
