@@ -82,19 +82,21 @@ public static class Scene
 
     private static void AddChestPrefab(string name, string word)
     {
+        string token = "$" + name;
         var prefab = new GameObject(name);
-        prefab.AddComponent<Container>().m_name = "$" + name;
+        prefab.AddComponent<Container>().m_name = token;
         prefab.AddComponent<ZNetView>();
-        prefab.AddComponent<Piece>().m_name = "$" + name;
+        prefab.AddComponent<Piece>().m_name = token;
         ZNetScene.instance.m_prefabs.Add(prefab);
-        Localization.instance.m_words["$" + name] = word;
+        Localization.instance.m_words[token] = word;
     }
 
     private static void AddItemPrefab(string name, string word)
     {
+        string token = "$item_" + name.ToLowerInvariant();
         var prefab = new GameObject(name);
-        prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+        prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = token;
         ObjectDB.instance.m_items.Add(prefab);
-        Localization.instance.m_words["$item_" + name.ToLowerInvariant()] = word;
+        Localization.instance.m_words[token] = word;
     }
 }
