@@ -287,6 +287,14 @@ namespace ChestUpgradeMod
                 return;
             }
 
+            // A chest inside a ward that does not permit this player cannot be replaced, just as it
+            // cannot be opened.
+            if (!PrivateArea.CheckAccess(container.transform.position))
+            {
+                player.Message(MessageHud.MessageType.Center, "That chest is protected by a ward.");
+                return;
+            }
+
             UpgradeRecipe recipe = GetRecipeFor(container);
             if (recipe == null)
             {

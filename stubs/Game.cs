@@ -131,12 +131,25 @@ public class Player : MonoBehaviour
     public static Player m_localPlayer;
     public Inventory m_inventory = new Inventory(8, 4);
     public GameObject m_hovering;
+    public long m_playerID;
+
+    public long GetPlayerID() => m_playerID;
 
     public Inventory GetInventory() => m_inventory;
 
     public GameObject GetHoverObject() => m_hovering;
 
     public void Message(MessageHud.MessageType type, string msg) => System.Console.WriteLine($"[{type}] {msg}");
+}
+
+// A ward: inside its radius, only the players it permits may open or change what stands there.
+public class PrivateArea : MonoBehaviour
+{
+    public float m_radius = 32;
+    public List<long> m_permitted = new List<long>();
+
+    public static bool CheckAccess(Vector3 point) => Array.TrueForAll(FindObjectsOfType<PrivateArea>(), area =>
+        area.m_permitted.Contains(Player.m_localPlayer.GetPlayerID()) || Vector3.Distance(area.transform.position, point) > area.m_radius);
 }
 
 public class MessageHud

@@ -121,6 +121,9 @@ namespace UnityEngine
 
         public static Vector3 up => new Vector3(0, 1, 0);
 
+        public static float Distance(Vector3 a, Vector3 b) =>
+            (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y) + (a.z - b.z) * (a.z - b.z));
+
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
 
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";

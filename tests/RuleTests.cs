@@ -49,6 +49,12 @@ public class RuleTests : PluginTest
     [Fact]
     public void EachRefusalSaysWhyAndChangesNothing()
     {
+        var ward = new GameObject("guard_stone").AddComponent<PrivateArea>();
+        ward.m_permitted.Add(7);
+        PressUpgradeKey();
+        Assert.Contains("That chest is protected by a ward.", Output.ToString());
+
+        ward.m_permitted.Add(Scene.Player.GetPlayerID());
         Scene.Player.m_hovering = Scene.Place("piece_chest_blackmetal");
         PressUpgradeKey();
         Assert.Contains("This chest cannot be upgraded further.", Output.ToString());
