@@ -126,8 +126,7 @@ namespace ChestUpgradeMod
                 return list;
             }
 
-            string[] entries = raw.Split(',');
-            foreach (string entry in entries)
+            foreach (string entry in raw.Split(','))
             {
                 string[] kv = entry.Split(':');
                 if (kv.Length != 2)
